@@ -126,7 +126,7 @@ namespace X3000ControlCenterClient.Timer
 
             ConnectivityStatusChanged?.Invoke(this, EventArgs.Empty);
 
-            if (await Task.Factory.StartNew(() => NetworkDirectory.Exists(_settings.Freigabeverzeichnis + @"\PRSTARTX3000CONTROLCENTERCLIENT" + Environment.MachineName.ToUpper() + ".lock")) == false)
+            if (await Task.Factory.StartNew(() => NetworkFile.Exists(_settings.Freigabeverzeichnis + @"\PRSTARTX3000CONTROLCENTERCLIENT" + Environment.MachineName.ToUpper() + ".lock")) == false)
             {
                 createLocking();
             }

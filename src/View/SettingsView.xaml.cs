@@ -34,6 +34,11 @@ namespace X3000ControlCenterClient.View
             this.TxtBxKassenverzeichnis.IsEnabled = false;
         }
 
+        private void SettingsView_Loaded(object sender, RoutedEventArgs e)
+        {
+            (DataContext as SettingsViewModel)?.SettingsWindowLoadedCmd.Execute(null);
+        }
+
         private void TxtBxKassenverzeichnis_LostFocus(object sender, RoutedEventArgs e)
         {
             // Leaving the field locks it again, so it can only be edited after the edit button is

@@ -1,6 +1,5 @@
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft;
-using Microsoft.Runtime.CompilerServices;
 using NLog;
 using System;
 using System.Collections.Generic;
