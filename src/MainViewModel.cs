@@ -286,10 +286,9 @@ namespace X3000ControlCenterClient
                 if(!customApp.IsActive)
                     continue;
 
-                // StartNew with an async lambda returns a Task<Task>. Awaiting it waits only until
-                // the inner lambda reaches its first await, so customApp.Start() can still be
-                // running when the next app and the modules start. The dialog is updated from a
-                // worker thread.
+                // StartNew with an async lambda returns a Task<Task>; Unwrap lets the await wait
+                // until customApp.Start() has finished, before the next app and the modules start.
+                // The dialog is updated from a worker thread.
                 await Task.Factory.StartNew(async () => 
             {
                 dialogController.SetIndeterminate();
@@ -304,7 +303,7 @@ namespace X3000ControlCenterClient
                         logger.Error(ex, "Fehler bei Start " + customApp.Name);
                         dialogController.SetMessage("Starte " + customApp.Type.ToString() + "\u000aName: " + customApp.Name + "\u000aFehler beim Start: " + ex.Message);
                     }
-                });
+                }).Unwrap();
             }
 
             if(_settings.ModulItems.Count > 0 && !string.IsNullOrEmpty(_settings.Kassenverzeichnis))

@@ -444,7 +444,7 @@ namespace X3000ControlCenterClient.Timer
                                 logger.Error(ex, $@"Fehler bei Start {customApp.Name}");
                                 controller.SetMessage($"Starte {customApp.Type.ToString()}\nName: {customApp.Name}\nFehler beim Start: {ex.Message}");
                             }
-                        });
+                        }).Unwrap();
                     }
                 }
 

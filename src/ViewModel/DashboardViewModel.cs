@@ -263,9 +263,9 @@ namespace X3000ControlCenterClient.ViewModel
 				{
 					continue;
 				}
-				// Each start runs as a task created by the factory, and the outer await covers
-				// that created task. A failure is logged and shown in the progress message, and
-				// the loop goes on to the next app.
+				// Each start runs as a task created by the factory, and the outer await, through
+				// Unwrap, covers the whole start. A failure is logged and shown in the progress
+				// message, and the loop goes on to the next app.
 				await Task.Factory.StartNew(async delegate
 				{
 					try
@@ -279,7 +279,7 @@ namespace X3000ControlCenterClient.ViewModel
 						logger.Error(ex, "Fehler bei Start " + customApp.Name);
 						controller.SetMessage("Starte " + customApp.Type.ToString() + "\nName: " + customApp.Name + "\nFehler beim Start: " + ex.Message);
 					}
-				});
+				}).Unwrap();
 			}
 			await Common.StartAll(controller, delay, ModulItems.Where((ModulModel m) => m.MachineName?.ToLower() == _machineName).ToList(), _kassenverzeichnis);
 			await controller.CloseAsync();
@@ -348,7 +348,7 @@ namespace X3000ControlCenterClient.ViewModel
 						logger.Error(ex, caller.Name + " konnte nicht beendet werden");
 						await _dialogCoordinator.ShowMessageAsync(this, "Warnung!", caller.Name + " konnte nicht beendet werden" + Environment.NewLine + "Fehler: " + ex.Message, MessageDialogStyle.Affirmative, null);
 					}
-				});
+				}).Unwrap();
 			}
 			finally
 			{
@@ -386,7 +386,7 @@ namespace X3000ControlCenterClient.ViewModel
 						logger.Error(ex, caller.Name + " konnte nicht gestartet werden");
 						await _dialogCoordinator.ShowMessageAsync(this, "Warnung!", caller.Name + " konnte nicht gestartet werden" + Environment.NewLine + "Fehler: " + ex.Message, MessageDialogStyle.Affirmative, null);
 					}
-				});
+				}).Unwrap();
 			}
 			finally
 			{
