@@ -91,6 +91,7 @@ namespace X3000ControlCenterClient
             // Auch ein Client ohne Administratorrechte darf einem erhöht laufenden Client Argumente übergeben.
             PipeSecurity security = new PipeSecurity();
             security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             while (!_isReleased)
             {
