@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.AccessControl;
@@ -19,6 +20,8 @@ namespace X3000ControlCenterClient
         private static Mutex _instanceMutex;
         private static NamedPipeServerStream _pipeServer;
         private static bool _isReleased;
+        // Argumente, die vor dem Ende von MainWindow_Loaded eintreffen; null, sobald der Client geladen ist.
+        private List<string[]> _pendingArgs = new List<string[]>();
 
         internal event EventHandler<SecondInstanceStartedEventArgs> SecondInstanceStarted;
 
@@ -51,6 +54,12 @@ namespace X3000ControlCenterClient
             window.Loaded += viewModel.MainWindow_Loaded;
             window.Closing += viewModel.MainWindow_Closing;
             viewModel.OnHamburgerMenuSelectionChanged += window.ShowSelectedPage;
+            // MainWindow_Loaded wählt zuletzt den ersten Menüpunkt: dann sind die Einstellungen geladen.
+            viewModel.OnHamburgerMenuSelectionChanged += (sender, args) =>
+            {
+                if (viewModel.HamburgerMenuSelectedIndex == 0)
+                    handOnPendingArguments();
+            };
             SecondInstanceStarted += viewModel.ProcessCommandLine;
             window.Show();
         }
@@ -88,9 +97,10 @@ namespace X3000ControlCenterClient
 
         private void listenForSecondInstances()
         {
-            // Auch ein Client ohne Administratorrechte darf einem erhöht laufenden Client Argumente übergeben.
+            // Auch ein Client ohne Administratorrechte darf einem erhöht laufenden Client Argumente übergeben,
+            // aber nur von diesem PC aus.
             PipeSecurity security = new PipeSecurity();
-            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.InteractiveSid, null), PipeAccessRights.ReadWrite, AccessControlType.Allow));
             security.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
 
             while (!_isReleased)
@@ -101,7 +111,7 @@ namespace X3000ControlCenterClient
                     {
                         _pipeServer.WaitForConnection();
                         string[] args = new StreamReader(_pipeServer).ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                        Dispatcher.BeginInvoke(new Action(() => SecondInstanceStarted?.Invoke(this, new SecondInstanceStartedEventArgs(args))));
+                        Dispatcher.BeginInvoke(new Action(() => raiseSecondInstanceStarted(args)));
                     }
                 }
                 catch (Exception ex)
@@ -110,6 +120,24 @@ namespace X3000ControlCenterClient
                         logger.Error(ex, "Fehler beim Empfang der Argumente einer zweiten Instanz");
                 }
             }
+        }
+
+        private void raiseSecondInstanceStarted(string[] args)
+        {
+            if (_pendingArgs != null)
+                _pendingArgs.Add(args);
+            else
+                SecondInstanceStarted?.Invoke(this, new SecondInstanceStartedEventArgs(args));
+        }
+
+        private void handOnPendingArguments()
+        {
+            if (_pendingArgs == null)
+                return;
+
+            List<string[]> pendingArgs = _pendingArgs;
+            _pendingArgs = null;
+            pendingArgs.ForEach(raiseSecondInstanceStarted);
         }
     }
 

@@ -13,6 +13,8 @@ namespace MahApps.Metro.Controls.Dialogs
         private const string DefaultAffirmativeText = "OK";
         private const string DefaultNegativeText = "Abbrechen";
 
+        private static int _openDialogs;
+
         internal static Task<MessageDialogResult> ShowMessage(Window preferredOwner, string title, string message,
             MessageDialogStyle style, MetroDialogSettings settings)
         {
@@ -203,6 +205,18 @@ namespace MahApps.Metro.Controls.Dialogs
             {
                 window.Owner = owner;
                 window.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+
+                // Like a dialog drawn over the window, an open dialog keeps the window itself from input.
+                _openDialogs++;
+                owner.IsEnabled = false;
+                // Enabled again while closing, so that the window gets the activation back.
+                window.Closing += (s, e) =>
+                {
+                    if (!e.Cancel && --_openDialogs == 0)
+                    {
+                        owner.IsEnabled = true;
+                    }
+                };
             }
             else
             {
