@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using IWshRuntimeLibrary;
 using X3000_ControlCenterCommon;
 using X3000_ControlCenterFunction;
@@ -81,6 +82,18 @@ namespace X3000ControlCenter.Tests
                     process.Kill();
                 }
             }
+        }
+
+        [Fact]
+        public async Task CustomApplication_StartRunsItsProgramInItsFolder_AndStopEndsIt()
+        {
+            var app = new CustomAppDetailsItem { Name = "Kundendisplay", Type = CustomAppType.Application, FilePath = script("kundendisplay", "touch started.txt\nwhile true; do sleep 0.1; done") };
+
+            await app.Start();
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(_dir, "started.txt")), TimeSpan.FromSeconds(30)));
+
+            await app.Stop();
+            Assert.True(SpinWait.SpinUntil(() => Process.GetProcessesByName("kundendisplay").Length == 0, TimeSpan.FromSeconds(30)));
         }
 
         [Fact]
