@@ -5,12 +5,8 @@ using Xunit;
 
 namespace X3000ControlCenter.Tests
 {
-    public class CommonTests : IDisposable
+    public class CommonTests : TempDirectoryTests
     {
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose() => Directory.Delete(_dir, true);
-
         private string exampleShareFile() => Path.Combine(AppContext.BaseDirectory, "X3000ControlCenter.xml");
 
         [Fact]

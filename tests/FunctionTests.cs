@@ -21,12 +21,8 @@ namespace X3000ControlCenter.Tests
     }
 
     [Collection("Prozessweit")]
-    public class FunctionTests : IDisposable
+    public class FunctionTests : TempDirectoryTests
     {
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose() => Directory.Delete(_dir, true);
-
         private string script(string name, string body)
         {
             string path = Path.Combine(_dir, name);
@@ -35,14 +31,6 @@ namespace X3000ControlCenter.Tests
             {
                 File.SetUnixFileMode(path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             }
-            return path;
-        }
-
-        private string file(string relativePath)
-        {
-            string path = Path.Combine(_dir, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, relativePath);
             return path;
         }
 

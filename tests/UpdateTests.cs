@@ -7,20 +7,8 @@ using Xunit;
 namespace X3000ControlCenter.Tests
 {
     [Collection("Prozessweit")]
-    public class UpdateTests : IDisposable
+    public class UpdateTests : TempDirectoryTests
     {
-        private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-
-        public void Dispose() => Directory.Delete(_dir, true);
-
-        private string file(string relativePath, string text)
-        {
-            string path = Path.Combine(_dir, relativePath);
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            File.WriteAllText(path, text);
-            return path;
-        }
-
         [Fact]
         public void ControlCenterClient_RenamesReplacedFileToOld_AndPutsNewFileInPlace()
         {
