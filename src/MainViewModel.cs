@@ -452,10 +452,9 @@ namespace X3000ControlCenterClient
 
             if (!isOffline)
             {
-                // Both loaders are async void and not awaited, so the menu below is built as soon
-                // as they reach their first await. On a read error they still set
-                // ConfigurationContainer.Instance.Settings before showing the error dialog, so the
-                // Fullscreen check below reads the failed settings object.
+                // Both loaders are async void and not awaited. On a read error they set
+                // ConfigurationContainer.Instance.Settings before showing the error dialog and
+                // shutting down, so the check after this block stops building the client.
                 loadConfiguration();
             }
             else
@@ -463,6 +462,9 @@ namespace X3000ControlCenterClient
                 Title = "X3000ControlCenter-Client (OFFLINE)";
                 loadOfflineConfiguration();
             }
+
+            if (ConfigurationContainer.Instance.Settings.ErrorNumber != 0)
+                return;
 
             // The dashboard view model is created after the load call so that it sees the settings
             // just assigned to ConfigurationContainer.
