@@ -674,7 +674,7 @@ namespace X3000ControlCenterClient.ViewModel
                         Model.Extras.ServerMapping server = new Model.Extras.ServerMapping() { IsActive = true, CommandText = line };
                         
                         var lineParts = line.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                        foreach (var linePart in new List<string>(lineParts.Where(arg => arg.EndsWith(@"""")))) //falls Pfade in Anführungszeichen stehen, sollen die beiden Bestandteile zusammengefügt werden
+                        foreach (var linePart in new List<string>(lineParts.Where(arg => arg.EndsWith(@"""") && !arg.StartsWith("/")))) //falls Pfade in Anführungszeichen stehen, sollen die beiden Bestandteile zusammengefügt werden
                         {
                             var index = lineParts.IndexOf(linePart);
                             lineParts[index - 1] = lineParts[index - 1] + " " + linePart;
