@@ -334,26 +334,32 @@ namespace X3000ControlCenterClient
 
             dialogController.SetIndeterminate();
 
-            // clean() is async void, so this task does not wait for its retry delays. PostUpdate
-            // can run while .old files are still being deleted.
-            await Task.Factory.StartNew(() => 
+            // Unwrap lets the await wait until clean() has finished its retries, PostUpdate has run
+            // and any error dialog has been closed.
+            await Task.Factory.StartNew(async () => 
             {
                 try
                 {
-                    clean();
+                    await clean();
                     X3000ControlCenterClient.Functions.Funktionen.PostUpdate(oldVersion);
                 }
                 catch (Exception ex)
                 {
-                    // The dialog task is not awaited, and it is called from a worker thread.
-                    _dialogCoordinator.ShowMessageAsync(this,
+                    await _dialogCoordinator.ShowMessageAsync(this,
                         "Fehler bei 'X3000ControlCenter - Update'",
                         "Post-Update Aktivit\u00e4ten konnten nicht abgeschlossen werden" + Environment.NewLine + "Fehler: " + ex.Message);
                 }
-            });
+            }).Unwrap();
             
             // Write to Shared-Directory
-            File.WriteAllText(_kassenverzeichnis + "\\controlcenter_" + Environment.MachineName.ToUpper() + ".txt", APP_VERSION);
+            try
+            {
+                File.WriteAllText(_kassenverzeichnis + "\\controlcenter_" + Environment.MachineName.ToUpper() + ".txt", APP_VERSION);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex, "controlcenter_" + Environment.MachineName.ToUpper() + ".txt konnte nicht geschrieben werden | Pfad: " + _kassenverzeichnis);
+            }
 
             await dialogController.CloseAsync();
         }
@@ -363,7 +369,7 @@ namespace X3000ControlCenterClient
         /// Each failure is logged; after the fifth the file is left alone. Errors removing the
         /// download zip and the tmp folders are ignored.
         /// </summary>
-        private async void clean()
+        private async Task clean()
         {
             var dirFiles = Directory.GetFiles(WORKING_DIR, "*.old");
             foreach (var file in dirFiles)

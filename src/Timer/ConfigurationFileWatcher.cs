@@ -97,6 +97,7 @@ namespace X3000ControlCenterClient.Timer
 
             logger.Info($"Pfad ist wieder verfügbar | Path: {_settings.Freigabeverzeichnis}");
             // FileWatcher neu einlesen
+            _filewatcher.Dispose();
             initFileWatcher();
             // Settings einlesen
             readSettings();

@@ -61,7 +61,7 @@ namespace X3000ControlCenterClient.Timer
         public void Start()
         {
             _globalApplicationTimer.Start();
-            logger.Info($"Application Timer gestartet, Intervall: {_globalApplicationTimer.Interval.Seconds.ToString()}s");
+            logger.Info($"Application Timer gestartet, Intervall: {_globalApplicationTimer.Interval.TotalSeconds.ToString()}s");
         }
 
         /// <summary>

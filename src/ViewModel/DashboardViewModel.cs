@@ -458,7 +458,8 @@ namespace X3000ControlCenterClient.ViewModel
 				return;
 			}
 			// refreshView polls this flag so the collections are not replaced while this loop is
-			// enumerating them across awaits.
+			// enumerating them across awaits. The loop runs over a copy, since a new Loaded event
+			// clears ModulItems without waiting for the flag.
 			_timerIsBusy = true;
 			if (ModulItems != null)
 			{
@@ -469,7 +470,7 @@ namespace X3000ControlCenterClient.ViewModel
 				{
 					items = items.Where((ModulModel m) => m.MachineName?.ToLower() == _machineName);
 				}
-				foreach (ModulModel item in items)
+				foreach (ModulModel item in items.ToList())
 				{
 					string prStartFilePath;
 					// Offline mode always uses the local folder. When the PRSTART directory equals

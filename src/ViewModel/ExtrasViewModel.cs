@@ -379,6 +379,7 @@ namespace X3000ControlCenterClient.ViewModel
                                                             "Autostart-Aufgabe konnte nicht erstellt werden" + "\n" +
                                                             "Fehler: " + ex.Message,
                                                             MessageDialogStyle.Affirmative);
+                    return;
                 }
 
                 //delete existing Shortcuts in startup folder
@@ -558,26 +559,28 @@ namespace X3000ControlCenterClient.ViewModel
                             server.IsActive = true;
                             await Task.Factory.StartNew(async () =>
                             {
-                                Process process = Process.Start(new ProcessStartInfo()
+                                using (Process process = Process.Start(new ProcessStartInfo()
                                 {
                                     FileName = "cmd.exe",
                                     Arguments = "/C" + server.CommandText,
                                     UseShellExecute = false,
                                     RedirectStandardError = true,
                                     CreateNoWindow = true
-                                });
-                                string error = process.StandardError.ReadToEnd();
-                                process.WaitForExit();
-
-                                if (process.ExitCode != 0)
+                                }))
                                 {
-                                    await _dialogCoordinator.ShowMessageAsync(this,
-                                                                            "Fehler bei 'Server-Mapping'",
-                                                                            "Befehl konnte nicht erfolgreich ausgeführt werden" + "\n" +
-                                                                            "Fehler: " + error,
-                                                                            MessageDialogStyle.Affirmative);
+                                    string error = process.StandardError.ReadToEnd();
+                                    process.WaitForExit();
+
+                                    if (process.ExitCode != 0)
+                                    {
+                                        await _dialogCoordinator.ShowMessageAsync(this,
+                                                                                "Fehler bei 'Server-Mapping'",
+                                                                                "Befehl konnte nicht erfolgreich ausgeführt werden" + "\n" +
+                                                                                "Fehler: " + error,
+                                                                                MessageDialogStyle.Affirmative);
+                                    }
                                 }
-                            });
+                            }).Unwrap();
                         }
                         catch (Exception ex)
                         {
@@ -716,8 +719,8 @@ namespace X3000ControlCenterClient.ViewModel
                         settings.RemoveAll(arg => arg.StartsWith(@"\\"));
                         server.Password = settings.FirstOrDefault();
 
-                        server.UserName = switches.Where(arg => arg.StartsWith(@"/user:")).FirstOrDefault();
-                        server.UserName = server.UserName?.Replace("/user:", String.Empty).Replace("\"", String.Empty);
+                        server.UserName = lineParts.Where(arg => arg.ToLower().StartsWith(@"/user:")).FirstOrDefault();
+                        server.UserName = server.UserName?.Substring("/user:".Length).Replace("\"", String.Empty);
 
                         ServerMappings.Add(server);
                     }
