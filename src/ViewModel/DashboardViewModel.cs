@@ -1,5 +1,4 @@
 using MahApps.Metro.Controls.Dialogs;
-using Microsoft;
 using NLog;
 using System;
 using System.Collections.Generic;
@@ -218,8 +217,7 @@ namespace X3000ControlCenterClient.ViewModel
 			}
 			catch (Exception ex)
 			{
-				Exception exception = ex;
-				logger.Error(exception, m.ModulTyp.ToString() + " " + m.WsNr + " konnte nicht beendet werden");
+				logger.Error(ex, m.ModulTyp.ToString() + " " + m.WsNr + " konnte nicht beendet werden");
 			}
 		}
 

@@ -248,7 +248,7 @@ namespace X3000ControlCenterClient.ViewModel
         }
         private async void startWKCSetup(object obj)
         {
-            ExtrasViewModel.logger.Info(@"WKC-Setup wird gestartet (manuell bei Extras!)");
+            logger.Info(@"WKC-Setup wird gestartet (manuell bei Extras!)");
             MahApps.Metro.Controls.Dialogs.ProgressDialogController pdProgress = await _dialogCoordinator.ShowProgressAsync(this, "WKC-SETUP", "Bitte warten, WKC-Setup wird ausgeführt...\nDieser Vorgang kann bis zu 5min dauern!", false);
             pdProgress.SetIndeterminate();
             Exception exProgress = null;
@@ -274,8 +274,8 @@ namespace X3000ControlCenterClient.ViewModel
                     }
                     catch (Exception ex)
                     {
-                        ExtrasViewModel.logger.Error(ex);
-                        MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                        logger.Error(ex);
+                        await _dialogCoordinator.ShowMessageAsync(this,
                                                                 "Fehler bei 'WKC-SETUP'",
                                                                 "WKC-Setup konnte nicht ausgeführt werden" + "\n" +
                                                                 "Fehler: " + ex.Message,
@@ -284,7 +284,7 @@ namespace X3000ControlCenterClient.ViewModel
                 }
                 if (!wkcSetupresult)
                 {
-                    MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                    await _dialogCoordinator.ShowMessageAsync(this,
                                                             "Fehler bei 'WKC-SETUP'",
                                                             "WKC-Setup wurde nicht vollständig ausgeführt" + "\n" +
                                                             "Logbuch prüfen und wkcsetup.bat manuell starten!",
@@ -334,8 +334,8 @@ namespace X3000ControlCenterClient.ViewModel
             }
             catch (Exception ex)
             {                
-                ExtrasViewModel.logger.Error(ex, "Autostart-Aufgabe konnte nicht gelöscht werden");
-                MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                logger.Error(ex, "Autostart-Aufgabe konnte nicht gelöscht werden");
+                await _dialogCoordinator.ShowMessageAsync(this,
                                                         "Fehler bei 'Autostart - Task'",
                                                         "Autostart-Aufgabe konnte nicht gelöscht werden" + "\n" +
                                                         "Fehler: " + ex.Message,
@@ -373,8 +373,8 @@ namespace X3000ControlCenterClient.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    ExtrasViewModel.logger.Error(ex, "Autostart-Aufgabe konnte nicht angelegt werden");
-                    MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                    logger.Error(ex, "Autostart-Aufgabe konnte nicht angelegt werden");
+                    await _dialogCoordinator.ShowMessageAsync(this,
                                                             "Fehler bei 'Autostart - Task'",
                                                             "Autostart-Aufgabe konnte nicht erstellt werden" + "\n" +
                                                             "Fehler: " + ex.Message,
@@ -389,8 +389,8 @@ namespace X3000ControlCenterClient.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    ExtrasViewModel.logger.Error(ex, "Verknüpfungen konnten nicht aus dem Startup-Ordner entfernt werden. Bitte Startup-Ordner prüfen und Verknüpfungen löschen");
-                    MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                    logger.Error(ex, "Verknüpfungen konnten nicht aus dem Startup-Ordner entfernt werden. Bitte Startup-Ordner prüfen und Verknüpfungen löschen");
+                    await _dialogCoordinator.ShowMessageAsync(this,
                                                             "Fehler bei 'Autostart - Task'",
                                                             "Verknüpfungen konnten nicht aus dem Startup-Ordner entfernt werden. Bitte Startup-Ordner prüfen und Verknüpfungen löschen" + "\n" +
                                                             "Fehler: " + ex.Message,
@@ -402,7 +402,7 @@ namespace X3000ControlCenterClient.ViewModel
         {
             if (RebootTime == null)
             {
-                MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                await _dialogCoordinator.ShowMessageAsync(this,
                                                         "Warnung bei 'PC-Neustart - Task'",
                                                         "Sie müssen zuerst eine Uhrzeit auswählen",
                                                         MessageDialogStyle.Affirmative);
@@ -426,8 +426,8 @@ namespace X3000ControlCenterClient.ViewModel
             }            
             catch (Exception ex)
             {
-                ExtrasViewModel.logger.Error(ex, "Reboot-Aufgabe konnte nicht gelöscht werden");
-                MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                logger.Error(ex, "Reboot-Aufgabe konnte nicht gelöscht werden");
+                await _dialogCoordinator.ShowMessageAsync(this,
                                                         "Fehler bei 'PC-Neustart - Task'",
                                                         "Neustart-Aufgabe konnte nicht gelöscht werden" + "\n" +
                                                         "Fehler: " + ex.Message,
@@ -463,8 +463,8 @@ namespace X3000ControlCenterClient.ViewModel
                 }
                 catch (Exception ex)
                 {
-                    ExtrasViewModel.logger.Error(ex, "Reboot-Aufgabe konnte nicht angelegt werden");
-                    MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                    logger.Error(ex, "Reboot-Aufgabe konnte nicht angelegt werden");
+                    await _dialogCoordinator.ShowMessageAsync(this,
                                                             "Fehler bei 'PC-Neustart - Task'",
                                                             "Neustart-Aufgabe konnte nicht erstellt werden" + "\n" +
                                                             "Fehler: " + ex.Message,
@@ -486,7 +486,7 @@ namespace X3000ControlCenterClient.ViewModel
         {
             if (string.IsNullOrEmpty(ServerMapping.ServerName))
             {
-                MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                await _dialogCoordinator.ShowMessageAsync(this,
                                                         "Warnung bei 'Server-Mapping'",
                                                         "Das Feld Servername ist leer",
                                                         MessageDialogStyle.Affirmative);
@@ -584,8 +584,8 @@ namespace X3000ControlCenterClient.ViewModel
                         }
                         catch (Exception ex)
                         {
-                            ExtrasViewModel.logger.Error(ex, "Mapping Befehl konnte nicht ausgeführt werden");
-                            MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                            logger.Error(ex, "Mapping Befehl konnte nicht ausgeführt werden");
+                            await _dialogCoordinator.ShowMessageAsync(this,
                                                                     "Fehler bei 'Server-Mapping'",
                                                                     "Befehl konnte nich ausgeführt werden" + "\n" +
                                                                     "Fehler: " + ex.Message,
@@ -748,8 +748,8 @@ namespace X3000ControlCenterClient.ViewModel
             }
             catch (Exception ex)
             {
-                ExtrasViewModel.logger.Error(ex, "mapping.bat konnte nicht erstellt werden");
-                MessageDialogResult result1 = await _dialogCoordinator.ShowMessageAsync(this,
+                logger.Error(ex, "mapping.bat konnte nicht erstellt werden");
+                await _dialogCoordinator.ShowMessageAsync(this,
                                                         "Fehler bei 'Server-Mapping'",
                                                         "Die Datei mapping.bat konnte nicht erstellt werden" + "\n" +
                                                         "Fehler: " + ex.Message,
