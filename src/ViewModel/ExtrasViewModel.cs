@@ -251,7 +251,6 @@ namespace X3000ControlCenterClient.ViewModel
             logger.Info(@"WKC-Setup wird gestartet (manuell bei Extras!)");
             MahApps.Metro.Controls.Dialogs.ProgressDialogController pdProgress = await _dialogCoordinator.ShowProgressAsync(this, "WKC-SETUP", "Bitte warten, WKC-Setup wird ausgeführt...\nDieser Vorgang kann bis zu 5min dauern!", false);
             pdProgress.SetIndeterminate();
-            Exception exProgress = null;
             try
             {
                 bool wkcSetupresult = false;
@@ -291,13 +290,10 @@ namespace X3000ControlCenterClient.ViewModel
                                                             MessageDialogStyle.Affirmative);
                 }
             }
-            catch (Exception ex)
+            finally
             {
-                exProgress = ex;
+                await pdProgress.CloseAsync();
             }
-            await pdProgress.CloseAsync();
-            if (exProgress != null)
-                throw exProgress;
         }
 
         private void openLOG(object obj)
@@ -551,7 +547,6 @@ namespace X3000ControlCenterClient.ViewModel
                     ProgressDialogController pdProgress = await _dialogCoordinator.ShowProgressAsync(this, "Netzwerkverbindung", "Bitte warten, Mapping wird aufgeführt...", false);
                     pdProgress.SetIndeterminate();
 
-                    Exception exProgress = null;
                     try
                     {
                         try
@@ -592,13 +587,10 @@ namespace X3000ControlCenterClient.ViewModel
                                                                     MessageDialogStyle.Affirmative);
                         }
                     }
-                    catch (Exception ex)
+                    finally
                     {
-                        exProgress = ex;
+                        await pdProgress.CloseAsync();
                     }
-                    await pdProgress.CloseAsync();
-                    if (exProgress != null)
-                        throw exProgress;
                     server.IsActive = isactive;
                 }
             }

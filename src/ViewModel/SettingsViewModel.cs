@@ -187,18 +187,11 @@ namespace X3000ControlCenterClient.ViewModel
                 // into the shared settings; it only takes effect after the restart below.
                 File.WriteAllText(Directory.GetCurrentDirectory() + @"\kassenverzeichnis.txt", this._kassenverzeichnis);
                 // Client neu starten
-                int procCount = 0;
                 try
                 {
                     Funktionen.Restart();
                 }
                 catch
-                {
-                    // Any exception from the restart is reduced to this flag so the warning dialog
-                    // can be awaited outside the catch block.
-                    procCount = 1;
-                }
-                if (procCount == 1)
                 {
                     await _dialogCoordinator.ShowMessageAsync(this, "Warnung!", "X3000ControlCenter-Client konnte nicht neu gestartet werden");
                 }
