@@ -29,7 +29,7 @@ namespace X3000ControlCenterClient.Timer
         }
 
         /// <summary>
-        /// FileWatcher initiialisieren.
+        /// FileWatcher initialisieren.
         /// </summary>
         private void initFileWatcher()
         {
@@ -106,8 +106,8 @@ namespace X3000ControlCenterClient.Timer
         }
 
         /// <summary>
-        /// FilewWatcher hat X3000ControlCenter.xml geändert.
-        /// Event OnCongifurationChanged feuern.
+        /// FileWatcher hat X3000ControlCenter.xml geändert.
+        /// Event OnConfigurationChanged feuern.
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>

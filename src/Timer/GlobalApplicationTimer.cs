@@ -236,7 +236,7 @@ namespace X3000ControlCenterClient.Timer
                 }
 
 
-                /*-------- PSQL Regsitration --------*/
+                /*-------- PSQL Registration --------*/
                 if (File.Exists($@"{_settings.Freigabeverzeichnis}\registerpsqldlls_{Environment.MachineName.ToUpper()}.txt") == true)
                 {
                     applicationTasks.IsPSQLRegistrationRequired = true;
@@ -260,9 +260,9 @@ namespace X3000ControlCenterClient.Timer
                 }
 
                 /*-------- Start --------*/
-                foreach (string trigger_file in Directory.GetFiles(_settings.Freigabeverzeichnis, @"start???.bew"))
+                foreach (string triggerFile in Directory.GetFiles(_settings.Freigabeverzeichnis, @"start???.bew"))
                 {
-                    string fileName = new FileInfo(trigger_file).Name;
+                    string fileName = new FileInfo(triggerFile).Name;
 
                     string wsnr = "";
                     if (fileName.Replace(".bew", string.Empty).Length > 5)
@@ -270,7 +270,7 @@ namespace X3000ControlCenterClient.Timer
                         wsnr = fileName.Substring(5, 3);
                     }
 
-                    string type = File.ReadAllText(trigger_file)
+                    string type = File.ReadAllText(triggerFile)
                                         .Replace("\r\n", string.Empty);
 
                     ModulModel currentModul = _settings.ModulItems.Where(m => (m.WsNr ?? "") == wsnr
@@ -286,7 +286,7 @@ namespace X3000ControlCenterClient.Timer
                         }
 
                         /*-------- File Manipulation --------*/
-                        File.Delete(trigger_file);
+                        File.Delete(triggerFile);
                     }
                 }
 
@@ -306,11 +306,11 @@ namespace X3000ControlCenterClient.Timer
 
         private bool updateLockFileExists() => NetworkFile.Exists($@"{_settings.Freigabeverzeichnis}\update.lock");
 
-        private bool ClientWKCSetupExists() => X3000.ClientWKCSetup(_settings.Freigabeverzeichnis);
+        private bool runClientWKCSetup() => X3000.ClientWKCSetup(_settings.Freigabeverzeichnis);
 
         private async Task<bool> performWKCSetup()
         {
-            bool wkcSetupresult = false;
+            bool wkcSetupResult = false;
 
             try
             {
@@ -331,16 +331,16 @@ namespace X3000ControlCenterClient.Timer
                         {
                             if (new BatFile($@"{_settings.Freigabeverzeichnis}\wkcsetup_client.bat").Run() == 0)
                             {
-                                wkcSetupresult = true;
+                                wkcSetupResult = true;
                             }
                         });
                     }
                     else
                     {
-                        wkcSetupresult = await Task.Factory.StartNew(() => X3000.ClientWKCSetup(_settings.Freigabeverzeichnis));
+                        wkcSetupResult = await Task.Factory.StartNew(() => X3000.ClientWKCSetup(_settings.Freigabeverzeichnis));
                     }
 
-                    if (wkcSetupresult == true)
+                    if (wkcSetupResult == true)
                     {
                         logger.Info("WKCSetup wurde erfolgreich ausgeführt");
                     }
@@ -355,7 +355,7 @@ namespace X3000ControlCenterClient.Timer
                     await controller.CloseAsync();
                 }
 
-                return wkcSetupresult;
+                return wkcSetupResult;
             }
             catch (Exception ex)
             {

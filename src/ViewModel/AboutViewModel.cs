@@ -24,7 +24,7 @@ namespace X3000ControlCenterClient.ViewModel
 
         #endregion
 
-        #region properites
+        #region properties
         /// <summary>
         /// Gets the version of the current x3000ControlCenter application
         /// </summary>
@@ -39,7 +39,7 @@ namespace X3000ControlCenterClient.ViewModel
         }
 
         /// <summary>
-        /// About wondow loaded command
+        /// About window loaded command
         /// </summary>
         public RelayCommand AboutWindowLoadedCmd { get; set; }
         #endregion
@@ -60,7 +60,7 @@ namespace X3000ControlCenterClient.ViewModel
         #endregion
 
         #region Fields
-        //System property is used to gett the current version of the x3000ControlCenter application
+        //System property is used to get the current version of the x3000ControlCenter application
         private static readonly string APP_VERSION = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
         /// <summary>

@@ -253,7 +253,7 @@ namespace X3000ControlCenterClient.ViewModel
             pdProgress.SetIndeterminate();
             try
             {
-                bool wkcSetupresult = false;
+                bool wkcSetupResult = false;
 
                 if (File.Exists(_settings.Freigabeverzeichnis + @"\wkcsetup_client.bat"))
                 {
@@ -261,7 +261,7 @@ namespace X3000ControlCenterClient.ViewModel
                     await Task.Factory.StartNew(() =>
                     {
                         if (new BatFile(_settings.Freigabeverzeichnis + @"\wkcsetup_client.bat").Run() == 0)
-                            wkcSetupresult = true;                            
+                            wkcSetupResult = true;                            
                     });
                 }
                 else
@@ -269,7 +269,7 @@ namespace X3000ControlCenterClient.ViewModel
                     //WKCSetup starten
                     try
                     {
-                        wkcSetupresult = await Task.Factory.StartNew(() => { return X3000.ClientWKCSetup(_settings.Freigabeverzeichnis); });                            
+                        wkcSetupResult = await Task.Factory.StartNew(() => { return X3000.ClientWKCSetup(_settings.Freigabeverzeichnis); });                            
                     }
                     catch (Exception ex)
                     {
@@ -281,7 +281,7 @@ namespace X3000ControlCenterClient.ViewModel
                                                                 MessageDialogStyle.Affirmative);
                     }
                 }
-                if (!wkcSetupresult)
+                if (!wkcSetupResult)
                 {
                     await _dialogCoordinator.ShowMessageAsync(this,
                                                             "Fehler bei 'WKC-SETUP'",
@@ -542,7 +542,7 @@ namespace X3000ControlCenterClient.ViewModel
                 server = obj as Model.Extras.ServerMapping;
                 if (server != null)
                 {
-                    bool isactive = server.IsActive;
+                    bool isActive = server.IsActive;
 
                     ProgressDialogController pdProgress = await _dialogCoordinator.ShowProgressAsync(this, "Netzwerkverbindung", "Bitte warten, Mapping wird aufgeführt...", false);
                     pdProgress.SetIndeterminate();
@@ -591,7 +591,7 @@ namespace X3000ControlCenterClient.ViewModel
                     {
                         await pdProgress.CloseAsync();
                     }
-                    server.IsActive = isactive;
+                    server.IsActive = isActive;
                 }
             }
         }
